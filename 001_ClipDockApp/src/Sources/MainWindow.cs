@@ -192,7 +192,7 @@ public partial class MainWindow : Window
 
     private async System.Threading.Tasks.Task ObserveDownloadAsync(DownloadItem item, DownloadOperation operation)
     {
-        try { await operation.Completion; }
+        try { await operation.Completion; if (shuttingDown && item.State == "cancelled") item.State = "interrupted"; }
         catch (OperationCanceledException)
         {
             item.State = shuttingDown ? "interrupted" : "cancelled";
