@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     private bool installing, shuttingDown, allowClose;
 
     // 並行キューそのもの(実行ロジックはDownloadSchedulerに委譲)
-    private readonly DownloadScheduler scheduler = new(2);
+    private readonly DownloadScheduler scheduler = new(DownloadScheduler.DefaultConcurrency);
     private readonly System.Collections.Generic.Dictionary<DownloadItem, DownloadOperation> operations = new();
     private readonly System.Collections.Generic.HashSet<DownloadItem> closingJobs = new();
 
@@ -413,7 +413,7 @@ public partial class MainWindow : Window
                         if ((item.Tag as string) == settings.Format) FormatBox.SelectedItem = item;
                     BrowserOverlayBox.IsChecked = settings.BrowserOverlayEnabled;
                     UseLoginBox.IsChecked = settings.UseLogin;
-                    scheduler.MaxConcurrency = Math.Clamp(settings.MaxConcurrentDownloads, 1, 4);
+                    scheduler.MaxConcurrency = Math.Clamp(settings.MaxConcurrentDownloads, 1, DownloadScheduler.MaximumConcurrency);
                     foreach (System.Windows.Controls.ComboBoxItem item in ConcurrencyBox.Items)
                         if ((item.Tag as string) == scheduler.MaxConcurrency.ToString()) ConcurrencyBox.SelectedItem = item;
                 }
